@@ -1,6 +1,5 @@
 // addl logging
 using Microsoft.Practices.EnterpriseLibrary.Logging;
-using Microsoft.Practices.EnterpriseLibrary.Logging.Configuration;
 using PelvoZo;
 
 namespace PelvoZo

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Configuration;
 using System.Data;
 
-using PelvoZo.LogMgr;
 using PelvoZo;
 
 using RenreVex.Faceted.Basic;
