@@ -125,8 +125,8 @@ namespace Jallavik.MSSearch.Common
                 // inner processor is passed to the constructor of the one around it.
                 messageProcessor =
                     new WebConfigQueryServiceInfoProcessor(
-                        new DefaultQueryServiceInfoProcessor(
-                            new MessageQueryServiceInfoProcessor())
+                        new MessageQueryServiceInfoProcessor(
+                            new DefaultQueryServiceInfoProcessor())
                         );
 
                 // The returned context comes from the processor chain, so this method never
