@@ -19,11 +19,11 @@ namespace RenreVex
             {
                 return false;
             }
-            else if (string.IsNullOrEmpty(lhs.Name) && string.IsNullOrEmpty(rhs.Name))
+            else if (!string.IsNullOrEmpty(lhs.Name) && !string.IsNullOrEmpty(rhs.Name))
             {
                 return string.Compare(lhs.Name, rhs.Name, true) == 0;
             }
-            else if (string.IsNullOrEmpty(lhs.ID) && string.IsNullOrEmpty(rhs.ID))
+            else if (!string.IsNullOrEmpty(lhs.ID) && !string.IsNullOrEmpty(rhs.ID))
             {
                 return string.Compare(lhs.ID, rhs.ID, true) == 0;
             }
