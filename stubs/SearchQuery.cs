@@ -199,10 +199,12 @@ namespace Microsoft.Office.Server.Search.Query
                 }
             }
 
+            // A token without a property part (no '=' after its first character) matches no document.
+            var filters = this.RefinementFilters.Cast<string>().Select(f => new { Property = f.IndexOf('=') > 0 ? f.Substring(0, f.IndexOf('=')) : null, Value = f.Substring(f.IndexOf('=') + 1) }).ToList();
             var matches = this.application.Data.Elements("document")
                 .Select(d => new { Document = d, Hits = keywords.Count(k => this.Holds(d, k)) })
                 .Where(m => this.KeywordInclusion == KeywordInclusion.AllKeywords ? m.Hits == keywords.Count : m.Hits > 0)
-                .Where(m => this.RefinementFilters.Cast<string>().All(f => f.IndexOf('=') > 0 && Value(m.Document, f.Substring(0, f.IndexOf('='))) == f.Substring(f.IndexOf('=') + 1)))
+                .Where(m => filters.All(f => f.Property != null && Value(m.Document, f.Property) == f.Value))
                 .ToList();
 
             var ordered = matches.OrderByDescending(m => this.SortList.Count == 0 ? m.Hits : 0);
