@@ -29,9 +29,19 @@ namespace RenreVex.Tests
 
             Assert.Equal("ERROR_BAD_QUERY", fault.Code.Name);
             Assert.Equal("The query text is empty.", fault.Reason.ToString());
+            // The stack trace, exception types and inner exceptions stay on the server.
+            Assert.IsNotType<FaultException<ExceptionDetail>>(fault);
 
             fault = Assert.ThrowsAny<FaultException>(() => this.service.Client.FullTextQuery(new FullTextQueryRequest { QueryText = "SELECT Title WHERE guide" }));
             Assert.Equal("ERROR_BAD_QUERY", fault.Code.Name);
+        }
+
+        [Fact]
+        public void AnErrorWithoutAnErrorCodeIsAReceiverFault()
+        {
+            FaultException fault = this.KeywordFault(new KeywordQueryRequest { QueryText = "search", Locale = 99999 });
+
+            Assert.Equal("Receiver", fault.Code.Name);
         }
 
         [Fact]

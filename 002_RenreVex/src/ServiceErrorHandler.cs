@@ -57,18 +57,18 @@ namespace RenreVex
 
         public void ProvideFault(Exception error, MessageVersion version, ref Message message)
         {
-            string returnedErrorCode = string.Empty;
+            string returnedErrorCode = "Receiver";
 
-            // A missing or non-string ErrorCode falls back to an empty code. The fault also
-            // carries an ExceptionDetail built from the exception, with the exception message as
-            // its reason.
+            // A missing or non-string ErrorCode falls back to the SOAP Receiver code. The fault
+            // carries the exception message as its reason, and no stack trace, types or inner
+            // exceptions.
             if (error.Data.Contains("ErrorCode"))
             {
-                returnedErrorCode = error.Data["ErrorCode"] as string ?? string.Empty;
+                returnedErrorCode = error.Data["ErrorCode"] as string ?? returnedErrorCode;
             }
 
-            FaultException<ExceptionDetail> faultEx = new FaultException<ExceptionDetail>
-                (new ExceptionDetail(error), new FaultReason(error.Message), new FaultCode(returnedErrorCode));
+            FaultException faultEx = new FaultException
+                (new FaultReason(error.Message), new FaultCode(returnedErrorCode));
 
             message = Message.CreateMessage(version, faultEx.CreateMessageFault(), string.Empty);
         }
