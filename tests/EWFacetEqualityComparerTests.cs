@@ -19,6 +19,11 @@ namespace RenreVex.Tests
             Assert.False(comparer.Equals(new EWFacet { ID = "a1" }, new EWFacet { ID = "a2" }));
             Assert.False(comparer.Equals(new EWFacet(), new EWFacet()));
             Assert.False(comparer.Equals(null, new EWFacet { Name = "Author" }));
+
+            // A response's facet set holds facets that compare equal once, whatever their case or ID.
+            KeywordQueryResponse response = new KeywordQueryResponse();
+            response.Facets = new[] { new EWFacet { Name = "Author", ID = "a1" }, new EWFacet { Name = "AUTHOR", ID = "a2" } };
+            Assert.Equal(1, response.Facets.Count);
         }
     }
 }

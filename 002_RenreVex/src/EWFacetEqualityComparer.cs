@@ -4,6 +4,7 @@
  */
 namespace RenreVex
 {
+    using System;
     using System.Collections.Generic;
     using Faceted.Basic;
 
@@ -33,22 +34,16 @@ namespace RenreVex
 
         public int GetHashCode(EWFacet facet)
         {
-            // When both Name and ID are present they are concatenated before hashing; for example,
-            // Name "Author" and ID "A1" hash the string "AuthorA1". Otherwise whichever of the two
-            // is non-empty is hashed.
+            // The Name is hashed when present, else the ID, ignoring case as Equals does; for
+            // example, Name "Author" with ID "A1" and Name "AUTHOR" with ID "A2" hash alike.
             if (!string.IsNullOrEmpty(facet.Name))
             {
-                if (!string.IsNullOrEmpty(facet.ID))
-                {
-                    return (facet.Name + facet.ID).GetHashCode();
-                }
-
-                return facet.Name.GetHashCode();
+                return StringComparer.CurrentCultureIgnoreCase.GetHashCode(facet.Name);
             }
 
             if (!string.IsNullOrEmpty(facet.ID))
             {
-                return facet.ID.GetHashCode();
+                return StringComparer.CurrentCultureIgnoreCase.GetHashCode(facet.ID);
             }
 
             return base.GetHashCode();
