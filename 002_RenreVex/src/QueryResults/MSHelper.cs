@@ -144,10 +144,13 @@ namespace RenreVex.QueryResults
                 }
                 else
                 {
-                    ManagedProperty mgdPropInfo = ssaSchema.AllManagedProperties.First(mp => string.Compare(mp.Name, mgdPropName) == 0);
-                    mgdPropertyToTypeMap.Add(mgdPropInfo.Name, ValueTypeMapper.GetEWValueType(mgdPropInfo.Type));
+                    ManagedProperty mgdPropInfo = ssaSchema.AllManagedProperties.FirstOrDefault(mp => string.Compare(mp.Name, mgdPropName) == 0);
+                    if (mgdPropInfo != null)
+                    {
+                        mgdPropertyToTypeMap.Add(mgdPropInfo.Name, ValueTypeMapper.GetEWValueType(mgdPropInfo.Type));
 
-                    LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.AddToManagedPropertyMap: Added FS4SP:Property:[{0}:{1}] to Property to Type Map", mgdPropInfo.Name, mgdPropertyToTypeMap[mgdPropInfo.Name]);
+                        LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.AddToManagedPropertyMap: Added FS4SP:Property:[{0}:{1}] to Property to Type Map", mgdPropInfo.Name, mgdPropertyToTypeMap[mgdPropInfo.Name]);
+                    }
                 }
             }
             finally
