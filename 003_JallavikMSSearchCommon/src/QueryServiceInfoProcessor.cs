@@ -40,9 +40,11 @@ namespace Jallavik.MSSearch.Common
         {
             // Collects the root web URL of every site collection in the administration service's
             // web applications whose root web title, lowercased, equals "central administration".
-            var webApps = SPWebService.AdministrationService.WebApplications.SelectMany(w => w.Sites, (w, s) => new { w = w, s = s })
-                .Where(s => s.s.RootWeb.Title.ToLower() == "central administration")
-                .Select(s => s.s.RootWeb.Url);
+            var sites = SPWebService.AdministrationService.WebApplications.SelectMany(w => w.Sites, (w, s) => new { w = w, s = s }).ToList();
+            var webApps = sites.Where(s => s.s.RootWeb.Title.ToLower() == "central administration")
+                .Select(s => s.s.RootWeb.Url).ToList();
+            // Each site collection is opened for this lookup alone; disposing it releases its root web.
+            sites.ForEach(s => s.s.Dispose());
             // The first such URL, or an empty string when there is none, becomes querySsa; an
             // empty string skips the named lookup, so the default proxy is returned.
             return GetSearchAppProxy(site, webApps.FirstOrDefault() ?? string.Empty);
@@ -51,9 +53,11 @@ namespace Jallavik.MSSearch.Common
         protected SearchServiceApplication GetSearchApp(SPSite site)
         {
             //loop thought the web app's sites, and make sure we have the root web's url for central admin.
-            var webApps = SPWebService.AdministrationService.WebApplications.SelectMany(w => w.Sites, (w, s) => new { w = w, s = s })
-                .Where(s => s.s.RootWeb.Title.ToLower() == "central administration")
-                .Select(s => s.s.RootWeb.Url);
+            var sites = SPWebService.AdministrationService.WebApplications.SelectMany(w => w.Sites, (w, s) => new { w = w, s = s }).ToList();
+            var webApps = sites.Where(s => s.s.RootWeb.Title.ToLower() == "central administration")
+                .Select(s => s.s.RootWeb.Url).ToList();
+            // Each site collection is opened for this lookup alone; disposing it releases its root web.
+            sites.ForEach(s => s.s.Dispose());
             // The URL is passed on as the application name; when no application has that name, the
             // overload falls back to the default proxy's application.
             return GetSearchApp(site, webApps.FirstOrDefault() ?? string.Empty);
