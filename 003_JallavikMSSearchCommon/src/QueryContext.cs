@@ -111,10 +111,10 @@ namespace Jallavik.MSSearch.Common
             }
             catch (Exception e)
             {
-                // After a failure the error is only logged, so currentSPSite stays null and
-                // execution continues into the processor chain.
+                // The error is logged and rethrown, so no processor receives a null site.
                 PelvoZo.LogMgr.Logger.WriteLine(PelvoZo.LogLevel.Error, "Invalid Sharepoint Site Information ");
                 PelvoZo.LogMgr.Logger.WriteException(PelvoZo.LogLevel.Error, e);
+                throw;
             }
             
             PelvoZo.LogMgr.Logger.WriteLine(PelvoZo.LogLevel.Info, String.Format("QueryContext.Create: Created QueryContext {0}", uri.AbsolutePath));
@@ -182,7 +182,10 @@ namespace Jallavik.MSSearch.Common
         {
             if (!_isAlreadyDisposed)
             {
-                this.site.Dispose();
+                if (null != this.site)
+                {
+                    this.site.Dispose();
+                }
                 this.site = null;
                 _isAlreadyDisposed = true;
                 if (isDisposing)
