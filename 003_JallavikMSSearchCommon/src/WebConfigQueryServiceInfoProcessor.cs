@@ -26,10 +26,8 @@ namespace Jallavik.MSSearch.Common
 
         public override QueryContext Process(SPSite site, QueryServiceInfo queryServiceInfo)
         {
-            AppSettingsReader settings = new AppSettingsReader();
-            // AppSettingsReader.GetValue throws InvalidOperationException when the key is absent,
-            // so QuerySSA must be present in configuration, even if empty.
-            string overridenQSA = settings.GetValue(Constants.QSAKey, typeof(string)) as string;
+            // An absent QuerySSA key reads as null, so the request is forwarded as with an empty one.
+            string overridenQSA = ConfigurationManager.AppSettings[Constants.QSAKey];
             QueryContext queryContext = null;
             // A null queryServiceInfo forwards even with an override configured, since the
             // override applies only to requests carrying service info.

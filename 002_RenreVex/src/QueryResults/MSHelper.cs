@@ -58,7 +58,7 @@ namespace RenreVex.QueryResults
 
             string mgdMapStr = (string)(reader.GetValue(Config.TypeIdentifierMapKey, typeof(string)));
 
-            QuerySSA = (string)(reader.GetValue(Constants.QSAKey, typeof(string)));
+            QuerySSA = ConfigurationManager.AppSettings[Constants.QSAKey];
             if (string.IsNullOrEmpty(QuerySSA))
             {
                 QuerySSA = Constants.QDefaultSSA;
