@@ -23,7 +23,7 @@ namespace RenreVex.Tests
             // A response's facet set holds facets that compare equal once, whatever their case or ID.
             KeywordQueryResponse response = new KeywordQueryResponse();
             response.Facets = new[] { new EWFacet { Name = "Author", ID = "a1" }, new EWFacet { Name = "AUTHOR", ID = "a2" } };
-            Assert.Equal(1, response.Facets.Count);
+            Assert.Single(response.Facets);
         }
     }
 }
