@@ -137,6 +137,8 @@ namespace Jallavik.MSSearch.Common
             {
                 PelvoZo.LogMgr.Logger.WriteLine(PelvoZo.LogLevel.Error, "Unable to create QueryContext. Invalid information for Search Service Application/Invalid Search Service Application ");
                 PelvoZo.LogMgr.Logger.WriteException(PelvoZo.LogLevel.Error, e);
+                // No context is handed back to own the site, so it is released here.
+                currentSPSite.Dispose();
                 throw (e);
             }
         }
