@@ -91,10 +91,10 @@ namespace RenreVex
                     ipex.Data.Add("ErrorCode", "ERROR_BAD_PROPERTY");
                     throw ipex;
                 }
-                catch (ScopeNotFoundException scopone)
+                catch (ScopeNotFoundException scnfex)
                 {
-                    scopone.Data.Add("ErrorCode", "ERROR_BAD_SCOPE");
-                    throw scopone;
+                    scnfex.Data.Add("ErrorCode", "ERROR_BAD_SCOPE");
+                    throw scnfex;
                 }
                 catch (UnauthorizedAccessException uaex)
                 {
@@ -117,9 +117,6 @@ namespace RenreVex
                 // requested result types.
                 if (request.EnableQueryRefinements)
                 {
-                    Dictionary<string, EWFacet> facetDictionary
-                        = new Dictionary<string, EWFacet>(StringComparer.InvariantCultureIgnoreCase);
-
                     ResultTable refinements = resultTables[ResultType.RefinementResults];
                     MSHelper.ExtractFacets(refinements, kqResponse.FacetSet);
                 }
@@ -420,10 +417,10 @@ namespace RenreVex
                         ipex.Data.Add("ErrorCode", "ERROR_BAD_PROPERTY");
                         throw ipex;
                     }
-                    catch (ScopeNotFoundException scopone)
+                    catch (ScopeNotFoundException scnfex)
                     {
-                        scopone.Data.Add("ErrorCode", "ERROR_BAD_SCOPE");
-                        throw scopone;
+                        scnfex.Data.Add("ErrorCode", "ERROR_BAD_SCOPE");
+                        throw scnfex;
                     }
                     catch (UnauthorizedAccessException uaex)
                     {
@@ -436,8 +433,6 @@ namespace RenreVex
                     {
                         response.RelevantResults = resultTables[ResultType.RelevantResults].Table;
                     }
-
-                    response.ElapsedTime = resultTables.ElapsedTime;
 
                     response.ElapsedTime = resultTables.ElapsedTime;
                     response.SpellingSuggestion = resultTables.SpellingSuggestion;
