@@ -178,7 +178,6 @@ namespace RenreVex.QueryResults
                 return pair;
             }
 
-            StringBuilder strBuilder = new StringBuilder();
             pair.First = String.Join(", ", refiners.Where(r => !string.IsNullOrEmpty(r.FacetName)).Select(r => r.FacetName).ToArray());
             LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.GetRefinerStringAndFilter Refiner List:{0} ", pair.First);
             pair.Second.AddRange(refiners.Where(r => !string.IsNullOrEmpty(r.RefinementID)).Select(r => r.RefinementID).ToArray());
@@ -191,7 +190,7 @@ namespace RenreVex.QueryResults
         private static EWValueType DetermineFacetValueType(string facetName)
         {
             EWValueType ewValType = EWValueType.StringLiteral;
-            LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "DetermineFacetValueType: Ascertaining facet type for {0}.", facetName);
+            LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.DetermineFacetValueType: Ascertaining facet type for {0}.", facetName);
 
             // The Managed Property Type is Encoded in the Property Name
             string valueTypeStr = FacetTypeRegex.Match(facetName).Groups[Config.FacetRegexTypeGp].Value;
@@ -199,7 +198,7 @@ namespace RenreVex.QueryResults
             if (!string.IsNullOrEmpty(valueTypeStr) && ektMgdTypeMap.ContainsKey(valueTypeStr))
             {
                 ewValType = ektMgdTypeMap[valueTypeStr];
-                LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "DetermineFacetValueType: Facet type for {0}:{1}", facetName, ewValType);
+                LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.DetermineFacetValueType: Facet type for {0}:{1}", facetName, ewValType);
                 return ewValType;
             }
 
@@ -207,9 +206,9 @@ namespace RenreVex.QueryResults
              * Normal Strategy: Crawled Property Is Jallavik FS4SP Managed Property, so look up in the Property Type Map.
              */
             bool releaseReadLock = true;
-            LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.AddToManagedPropertyMap: Acquiring Upgradeable Read Lock");
+            LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.DetermineFacetValueType: Acquiring Upgradeable Read Lock");
             mgdPropertyMapUpdatelock.EnterUpgradeableReadLock();
-            LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.AddToManagedPropertyMap: Acquired Upgradeable Read Lock");
+            LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.DetermineFacetValueType: Acquired Upgradeable Read Lock");
             try
             {
                 if (!mgdPropertyToTypeMap.ContainsKey(facetName))
@@ -222,14 +221,14 @@ namespace RenreVex.QueryResults
                 {
                     if (mgdPropertyToTypeMap.ContainsKey(facetName))
                     {
-                        LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.AddToManagedPropertyMap: Acquiring Read Lock");
+                        LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.DetermineFacetValueType: Acquiring Read Lock");
                         mgdPropertyMapUpdatelock.EnterReadLock();
-                        LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.AddToManagedPropertyMap: Acquired Read & Releasing Upgradeable Read Lock");
+                        LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.DetermineFacetValueType: Acquired Read & Releasing Upgradeable Read Lock");
                         mgdPropertyMapUpdatelock.ExitUpgradeableReadLock();
-                        LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.AddToManagedPropertyMap: Released Upgradeable Read Lock");
+                        LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.DetermineFacetValueType: Released Upgradeable Read Lock");
                         releaseReadLock = false;
                         ewValType = mgdPropertyToTypeMap[facetName];
-                        LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.AddToManagedPropertyMap: Facet Type for {0}:{1} ", facetName, ewValType);
+                        LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.DetermineFacetValueType: Facet Type for {0}:{1} ", facetName, ewValType);
                         return ewValType;
                     }
                 }
@@ -237,9 +236,9 @@ namespace RenreVex.QueryResults
                 {
                     if (!releaseReadLock)
                     {
-                        LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.AddToManagedPropertyMap: Releasing Read Lock");
+                        LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.DetermineFacetValueType: Releasing Read Lock");
                         mgdPropertyMapUpdatelock.ExitReadLock();
-                        LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.AddToManagedPropertyMap: Released Read Lock");
+                        LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.DetermineFacetValueType: Released Read Lock");
                     }
                 }
             }
@@ -247,9 +246,9 @@ namespace RenreVex.QueryResults
             {
                 if (releaseReadLock)
                 {
-                    LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.AddToManagedPropertyMap: Releasing Upgradeable Read Lock");
+                    LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.DetermineFacetValueType: Releasing Upgradeable Read Lock");
                     mgdPropertyMapUpdatelock.ExitUpgradeableReadLock();
-                    LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.AddToManagedPropertyMap: Released Upgradeable Read Lock");
+                    LogMgr.Logger.WriteLine(LogLevel.INFO_TRACE, "MSHelper.DetermineFacetValueType: Released Upgradeable Read Lock");
                 }
             }
 
@@ -309,7 +308,7 @@ namespace RenreVex.QueryResults
                     bucket.Name = dr[FacetColumns.FacetBucketName].ToString();
 
                     int count = 0;
-                    bool success = int.TryParse(dr[FacetColumns.FacetBucketCount].ToString(), out count);
+                    int.TryParse(dr[FacetColumns.FacetBucketCount].ToString(), out count);
 
                     bucket.ItemCount = count;
                     // Now, Populate the bucket lowerlimit and upperlimits.
