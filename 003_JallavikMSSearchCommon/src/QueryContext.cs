@@ -64,14 +64,14 @@ namespace Jallavik.MSSearch.Common
             QueryServiceInfo serviceInfo = null;
             try
             {
-                AppSettingsReader ips = new AppSettingsReader();
+                AppSettingsReader reader = new AppSettingsReader();
                 // AppSettingsReader throws when the ProviderAdmin key is absent, and the catch
                 // below logs that case.
-                applicationAdminURL = (string)ips.GetValue(ProviderAdmin, typeof(string));
+                applicationAdminURL = (string)reader.GetValue(ProviderAdmin, typeof(string));
             }
             catch
             {
-                PelvoZo.LogMgr.Logger.WriteLine(PelvoZo.LogLevel.Info, String.Format("QueryContext.Create(): Creating QueryContext Failed. Invalid Configuration. Check config file for key:[ProviderAdmin] "));
+                PelvoZo.LogMgr.Logger.WriteLine(PelvoZo.LogLevel.Info, "QueryContext.Create(): Creating QueryContext Failed. Invalid Configuration. Check config file for key:[ProviderAdmin] ");
                 // A bare throw rethrows the original exception with its stack trace intact.
                 throw;
             }
@@ -103,7 +103,7 @@ namespace Jallavik.MSSearch.Common
             // not caught here.
             Uri uri = new Uri(queryServiceInfo.ApplicationURL);
 
-            PelvoZo.LogMgr.Logger.WriteLine(PelvoZo.LogLevel.Info, String.Format("QueryContext.Create: Creating QueryContext {0}", uri.AbsolutePath));
+            PelvoZo.LogMgr.Logger.WriteLine(PelvoZo.LogLevel.Info, "QueryContext.Create: Creating QueryContext {0}", uri.AbsolutePath);
             SPSite currentSPSite = null;
             try
             {
@@ -117,7 +117,7 @@ namespace Jallavik.MSSearch.Common
                 throw;
             }
             
-            PelvoZo.LogMgr.Logger.WriteLine(PelvoZo.LogLevel.Info, String.Format("QueryContext.Create: Created QueryContext {0}", uri.AbsolutePath));
+            PelvoZo.LogMgr.Logger.WriteLine(PelvoZo.LogLevel.Info, "QueryContext.Create: Created QueryContext {0}", uri.AbsolutePath);
             QueryServiceInfoProcessor messageProcessor = null;
             try
             {

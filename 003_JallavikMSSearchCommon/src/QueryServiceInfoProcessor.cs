@@ -79,7 +79,7 @@ namespace Jallavik.MSSearch.Common
                 serviceApp = SearchService.Service.SearchApplications.GetValue<SearchServiceApplication>(searchProxy.GetSearchApplicationName());
                 if (serviceApp == null)
                 {
-                    LogMgr.Logger.WriteLine(LogLevel.Error, "QueryService.GetSearchAppProxy: Failed to retrieve default Search Application.", querySsa);
+                    LogMgr.Logger.WriteLine(LogLevel.Error, "QueryServiceInfoProcessor.GetSearchApp: Failed to retrieve default Search Application.", querySsa);
                     throw new Exception("QueryService.GetSearchAppProxy:No Search Service Application Configured");
                 }
             }
@@ -112,7 +112,7 @@ namespace Jallavik.MSSearch.Common
                 queryServiceAppProxy = serviceContext.GetDefaultProxy(typeof(SearchServiceApplicationProxy)) as SearchServiceApplicationProxy;
                 if (null == queryServiceAppProxy)
                 {
-                    LogMgr.Logger.WriteLine(LogLevel.Error, "QueryService.GetSearchAppProxy: Failed to retrieve default Query SSA.", querySsa);
+                    LogMgr.Logger.WriteLine(LogLevel.Error, "QueryServiceInfoProcessor.GetSearchAppProxy: Failed to retrieve default Query SSA.", querySsa);
                     // Throwing here means every caller receives a non-null proxy.
                     throw new Exception("QueryService.GetSearchAppProxy:No Search Service Application Configured");
                 }
