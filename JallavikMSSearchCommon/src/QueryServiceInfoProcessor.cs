@@ -38,6 +38,20 @@ namespace Jallavik.MSSearch.Common
 
         protected SearchServiceApplicationProxy GetSearchAppProxy(SPSite site)
         {
+            // The first central administration URL, or an empty string when there is none, becomes
+            // querySsa; an empty string skips the named lookup, so the default proxy is returned.
+            return GetSearchAppProxy(site, GetCentralAdminUrl());
+        }
+
+        protected SearchServiceApplication GetSearchApp(SPSite site)
+        {
+            // The URL is passed on as the application name; when no application has that name, the
+            // overload falls back to the default proxy's application.
+            return GetSearchApp(site, GetCentralAdminUrl());
+        }
+
+        private static string GetCentralAdminUrl()
+        {
             // Collects the root web URL of every site collection in the administration service's
             // web applications whose root web title, lowercased, equals "central administration".
             var sites = SPWebService.AdministrationService.WebApplications.SelectMany(w => w.Sites, (w, s) => new { w = w, s = s }).ToList();
@@ -45,22 +59,7 @@ namespace Jallavik.MSSearch.Common
                 .Select(s => s.s.RootWeb.Url).ToList();
             // Each site collection is opened for this lookup alone; disposing it releases its root web.
             sites.ForEach(s => s.s.Dispose());
-            // The first such URL, or an empty string when there is none, becomes querySsa; an
-            // empty string skips the named lookup, so the default proxy is returned.
-            return GetSearchAppProxy(site, webApps.FirstOrDefault() ?? string.Empty);
-        }
-
-        protected SearchServiceApplication GetSearchApp(SPSite site)
-        {
-            //loop thought the web app's sites, and make sure we have the root web's url for central admin.
-            var sites = SPWebService.AdministrationService.WebApplications.SelectMany(w => w.Sites, (w, s) => new { w = w, s = s }).ToList();
-            var webApps = sites.Where(s => s.s.RootWeb.Title.ToLower() == "central administration")
-                .Select(s => s.s.RootWeb.Url).ToList();
-            // Each site collection is opened for this lookup alone; disposing it releases its root web.
-            sites.ForEach(s => s.s.Dispose());
-            // The URL is passed on as the application name; when no application has that name, the
-            // overload falls back to the default proxy's application.
-            return GetSearchApp(site, webApps.FirstOrDefault() ?? string.Empty);
+            return webApps.FirstOrDefault() ?? string.Empty;
         }
 
         protected SearchServiceApplication GetSearchApp(SPSite site, string querySsa)
